@@ -48,10 +48,10 @@ namespace EvdaRa
         /// under its header, e.g. at cursor 60 a gap of 7 leaves the cursor at 703 on the next
         /// page.
         /// </summary>
-        public void Gap(int pixels)
+        public void Gap(int points)
         {
-            if (cursor - pixels < 56) NewPage();
-            cursor -= pixels;
+            if (cursor - points < 56) NewPage();
+            cursor -= points;
         }
         public void Heading(string heading)
         {
