@@ -57,8 +57,7 @@ namespace EvdaRa
         static string NormalPath(string s)
         {
             if (String.IsNullOrWhiteSpace(s)) return "Not published";
-            s = Environment.ExpandEnvironmentVariables(s.Trim().Trim('"'));
-            return s;
+            return Environment.ExpandEnvironmentVariables(s.Trim().Trim('"'));
         }
 
         /// <summary>
@@ -121,14 +120,14 @@ namespace EvdaRa
                                                 // cannot separate a path from an index.
                                                 if (comma > 0)
                                                 {
-                                                    string ctail = icon.Substring(comma + 1).Trim();
+                                                    string tail = icon.Substring(comma + 1).Trim();
                                                     // For "C:\App\app.exe,0" the tail "0" is all digits,
                                                     // leaving C:\App\app.exe; "-1" also passes after
                                                     // TrimStart, and an empty tail from a trailing comma
                                                     // passes because All is true on no characters. A
                                                     // non-numeric tail keeps the comma as part of the
                                                     // path.
-                                                    if (ctail.TrimStart('-').All(char.IsDigit)) icon = icon.Substring(0, comma);
+                                                    if (tail.TrimStart('-').All(char.IsDigit)) icon = icon.Substring(0, comma);
                                                 }
                                                 icon = icon.Trim().Trim('"');
                                                 // Only an icon file that exists sets the location,
