@@ -96,7 +96,7 @@ public sealed class MainForm : Form {
     layout.RowStyles.Add(new RowStyle(SizeType.Absolute,112)); layout.RowStyles.Add(new RowStyle(SizeType.Percent,100)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute,32));
     layout.Controls.Add(header,0,0); layout.Controls.Add(tabs,0,1); layout.Controls.Add(globalStatus,0,2); Controls.Add(layout);
   }
-  static TabPage Tab(string name,Control content) { var page=new TabPage(name); page.BackColor=Color.FromArgb(246,247,251); content.Dock=DockStyle.Fill; page.Controls.Add(content); return page; }
+  TabPage Tab(string name,Control content) { var page=new TabPage(name); page.BackColor=BackgroundShade; content.Dock=DockStyle.Fill; page.Controls.Add(content); return page; }
   Control BuildApps() {
     var layout=CreateScreenLayout(98,55,36,-1);
     layout.Controls.Add(Note("Moving to a new computer or documenting your PC for recovery? Scan your installed apps before you switch. Save the list as a PDF or export a CSV file (opens in Excel), then share it with your technician so they know which programs you may need reinstalled. This is a helpful starting list, not a backup: some Microsoft Store, portable and other apps may not appear. Installation paths are shown where available."),0,0);
